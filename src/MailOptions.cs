@@ -116,6 +116,9 @@ namespace Sysavik.NetViewer.Plugins.Mail
             if (!string.IsNullOrEmpty(DestHost))
                 writer.SetString("DestHost", DestHost);
 
+            if (DestPort != Default_POP3_SSL_Port)
+                writer.SetInt("DestPort", DestPort);
+
             if (!string.IsNullOrEmpty(DestUser))
                 writer.SetString("DestUser", DestUser);
 

@@ -32,8 +32,8 @@ namespace Sysavik.NetViewer.Plugins.Mail
             UseSSL = mailOptions.UseSSL;
 
             edPort.MinValue = 0;
-            // The upper bound is 32767, so ports above it cannot be entered.
-            edPort.MaxValue = 32767;
+            // TCP ports run to 65535.
+            edPort.MaxValue = 65535;
 
             // SMTP can only measure response time, so it always shows index 0 whatever unit is
             // stored.

@@ -281,8 +281,8 @@ namespace Sysavik.NetViewer.Plugins.Mail
                 var from = new MailAddress(options.FromEMail, options.FromName);
                 var to = new MailAddress(options.DestEMail, options.DestName);
 
-                SendCommandSMTP("MAIL From: " + from);
-                SendCommandSMTP("RCPT To: " + to);
+                SendCommandSMTP("MAIL From: <" + from.Address + ">");
+                SendCommandSMTP("RCPT To: <" + to.Address + ">");
                 SendCommandSMTP("DATA");
                 // The body ends with a line holding only "."; SendCommand adds the final CRLF.
                 SendCommandSMTP("Subject: Test message from Sysavik Net Viewer\r\n" +
@@ -315,11 +315,14 @@ namespace Sysavik.NetViewer.Plugins.Mail
 
                 AuthPOP3(options.DestUser, destPass);
 
-                // These are POP3 commands but go through the SMTP reader, so each line must parse
-                // as an accepted SMTP reply or the check fails.
-                SendCommandSMTP("LIST");
-                result = SendCommandSMTP("TOP 196 0");
-                SendCommandSMTP("QUIT");
+                // The message just delivered is the newest: its number is the message count. TOP's
+                // reply runs to a line holding only ".".
+                int newest = GetMessageCountPOP3(SendCommandPOP3("STAT"));
+                result = SendCommandPOP3("TOP " + newest + " 0");
+                string line;
+                while ((line = ReadLineASCI(stream)).TrimEnd('\r') != ".")
+                    result += "\n" + line;
+                SendCommandPOP3("QUIT");
             }
 
             return result;
