@@ -1,5 +1,5 @@
+using System.Linq;
 using Sysavik.NetViewer.Plugins.API;
-using Sysavik.NetViewer.Plugins.Mail;
 using Xunit;
 
 namespace Sysavik.NetViewer.Plugins.Mail.Tests
@@ -23,6 +23,34 @@ namespace Sysavik.NetViewer.Plugins.Mail.Tests
             Assert.Equal("NumberOfNewMessages", plugin.GetSucceedKey(options));
             options.Unit = MeasurementUnit.Second;
             Assert.Equal("ResponseTime", plugin.GetSucceedKey(options));
+
+            Assert.IsType<MailScanner>(plugin.CreateScanner("localhost",
+                new Login("alice", null), null, options, delegate { }, null));
+        }
+
+        [Fact]
+        public void OptionsComeBackTheSameAfterSaveAndLoad()
+        {
+            var settings = new OptionsStore
+            {
+                ["Unit"] = "Number", ["Measure"] = "Peak", ["TimeoutSec"] = "5", ["Port"] = "143",
+                ["UseSSL"] = "False", ["Protocol"] = "IMAP", ["Folder"] = "Sent Items",
+                ["SendEMail"] = "True", ["FromName"] = "Alice", ["FromEMail"] = "alice@localhost",
+                ["DestName"] = "Bob", ["DestEMail"] = "bob@localhost", ["CheckDelivery"] = "True",
+                ["DestHost"] = "localhost", ["DestPort"] = "110", ["DestUser"] = "bob",
+                ["DestPassword"] = "secret2", ["DestUseSSL"] = "False",
+            };
+            Assert.Equal(settings.OrderBy(kv => kv.Key), SaveLoaded(settings).OrderBy(kv => kv.Key));
+
+            // At the defaults, only the base options' port and the protocol are written.
+            Assert.Equal(new[] { "Port", "Protocol" }, SaveLoaded(new OptionsStore()).Keys.OrderBy(k => k));
+        }
+
+        private static OptionsStore SaveLoaded(OptionsStore settings)
+        {
+            var saved = new OptionsStore();
+            new MailPlugin().LoadOptions(settings).Save(saved);
+            return saved;
         }
     }
 }
