@@ -6,9 +6,9 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Xunit;
 using System.Threading.Tasks;
 using Sysavik.NetViewer.Plugins.API;
+using Xunit;
 
 namespace Sysavik.NetViewer.Plugins.Mail.Tests
 {

@@ -121,31 +121,31 @@ namespace Sysavik.NetViewer.Plugins.Mail.Tests
             }
         }
 
+        private static (bool Succeeded, long Value, int ErrorCode, string Text) CheckDelivery(MailServer mailbox)
+        {
+            using (var server = new MailServer("220 localhost ESMTP Postfix", Smtp()))
+                return MailServer.Scan(Settings("SMTP", server.Port, "SendEMail=True",
+                    "FromEMail=alice@localhost", "DestEMail=bob@localhost", "CheckDelivery=True",
+                    "DestHost=127.0.0.1", "DestPort=" + mailbox.Port, "DestUser=bob",
+                    "DestPassword=secret2", "DestUseSSL=False"));
+        }
+
         [Fact]
         public void DeliveryCheckReadsTheNewestMessagesHeaders()
         {
-            foreach (var topReply in new[] { "+OK\r\nSubject: Test message\r\n\r\n.", "-ERR Disconnected for inactivity." })
+            using (var mailbox = new MailServer("+OK Dovecot ready.", Pop3Mailbox("+OK\r\nSubject: Test message\r\n\r\n.")))
             {
-                using (var server = new MailServer("220 localhost ESMTP Postfix", Smtp()))
-                using (var mailbox = new MailServer("+OK Dovecot ready.", Pop3Mailbox(topReply)))
-                {
-                    var result = MailServer.Scan(Settings("SMTP", server.Port, "SendEMail=True",
-                        "FromEMail=alice@localhost", "DestEMail=bob@localhost", "CheckDelivery=True",
-                        "DestHost=127.0.0.1", "DestPort=" + mailbox.Port, "DestUser=bob",
-                        "DestPassword=secret2", "DestUseSSL=False"));
+                var result = CheckDelivery(mailbox);
+                Assert.True(result.Succeeded, result.Text);
+                Assert.Equal("+OK\r\nSubject: Test message\r\n\r", result.Text);
+                Assert.Equal(new[] { "USER bob", "PASS secret2", "STAT", "TOP 2 0", "QUIT" }, mailbox.Received);
+            }
 
-                    if (topReply.StartsWith("+OK"))
-                    {
-                        Assert.True(result.Succeeded, result.Text);
-                        Assert.Equal("+OK\r\nSubject: Test message\r\n\r", result.Text);
-                        Assert.Equal(new[] { "USER bob", "PASS secret2", "STAT", "TOP 2 0", "QUIT" }, mailbox.Received);
-                    }
-                    else
-                    {
-                        Assert.Equal((false, 0), (result.Succeeded, result.ErrorCode));
-                        Assert.Contains("-ERR Disconnected", result.Text);
-                    }
-                }
+            using (var mailbox = new MailServer("+OK Dovecot ready.", Pop3Mailbox("-ERR Disconnected for inactivity.")))
+            {
+                var result = CheckDelivery(mailbox);
+                Assert.Equal((false, 0), (result.Succeeded, result.ErrorCode));
+                Assert.Contains("-ERR Disconnected", result.Text);
             }
         }
 
