@@ -16,7 +16,8 @@ namespace Sysavik.NetViewer.Plugins.Mail
     /// <summary>
     /// Connects, optionally negotiates SSL, logs in and reports either the elapsed time or a
     /// message count. All socket state is guarded by locker, and Close sets it to null so that late
-    /// callbacks and Tick do nothing.
+    /// callbacks and Tick do nothing. Tick alone doesn't take locker: past the timeout it closes the
+    /// connection, and timedOut keeps the failed session from reporting again.
     /// </summary>
     public class MailScanner: DnsScanner
     {
@@ -30,6 +31,7 @@ namespace Sysavik.NetViewer.Plugins.Mail
         private volatile NetworkStream networkStream;
         private volatile Stream stream;
         private volatile Stopwatch stopwatch;
+        private volatile bool timedOut;
         private readonly object locker = new object();
 
         public MailScanner(string address, Login login, MailOptions options,
@@ -108,12 +110,14 @@ namespace Sysavik.NetViewer.Plugins.Mail
                 catch (SocketException e)
                 {
                     int code = GetSocketErrorCode(e.SocketErrorCode);
-                    OnError(code, e);
+                    if (!timedOut)
+                        OnError(code, e);
                     Close();
                 }
                 catch (Exception e)
                 {
-                    OnError(0, e);
+                    if (!timedOut)
+                        OnError(0, e);
                     Close();
                 }
                 finally
@@ -150,12 +154,14 @@ namespace Sysavik.NetViewer.Plugins.Mail
                 }
                 catch (AuthenticationException e)
                 {
-                    OnError(SSLAuthenticationError, e);
+                    if (!timedOut)
+                        OnError(SSLAuthenticationError, e);
                     Close();
                 }
                 catch (Exception e)
                 {
-                    OnError(0, e);
+                    if (!timedOut)
+                        OnError(0, e);
                     Close();
                 }
                 finally
@@ -522,8 +528,11 @@ namespace Sysavik.NetViewer.Plugins.Mail
                     var @char = buffer[0];
                     var charVal = (char)@char;
 
-                    // End of stream returns what has been read so far instead of waiting. The '\r'
-                    // before '\n' stays in the returned text.
+                    // End of stream returns what has been read so far instead of waiting, and with
+                    // nothing read it is an error, as no reply can follow. The '\r' before '\n' stays
+                    // in the returned text.
+                    if (readCount != 1 && ms.Length == 0)
+                        throw new IOException("The server closed the connection.");
                     if ((readCount != 1) || (charVal == '\n'))
                     {
                         ms.Position = 0;
@@ -622,16 +631,16 @@ namespace Sysavik.NetViewer.Plugins.Mail
 
         public override void Tick()
         {
-            lock (locker)
+            // The stopwatch runs across the whole session, so the timeout limits the entire
+            // scan, not just a single read. The session runs under locker, so Tick doesn't wait
+            // for it: closing the connection ends the session's pending read.
+            var client = tcpClient;
+            if (client != null && !timedOut &&
+                stopwatch != null && stopwatch.ElapsedMilliseconds > (Options.TimeoutSec * 1000))
             {
-                // The stopwatch runs across the whole session, so the timeout limits the entire
-                // scan, not just a single read.
-                if (tcpClient != null &&
-                    stopwatch != null && stopwatch.ElapsedMilliseconds > (Options.TimeoutSec * 1000))
-                {
-                    OnError(20, "");
-                    Close();
-                }
+                timedOut = true;
+                OnError(20, "");
+                client.Close();
             }
         }
     }

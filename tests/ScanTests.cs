@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using Sysavik.NetViewer.Plugins.API;
 using Xunit;
 
@@ -158,6 +160,15 @@ namespace Sysavik.NetViewer.Plugins.Mail.Tests
                 Assert.Equal((false, 0), (result.Succeeded, result.ErrorCode));
                 Assert.Contains("-ERR [AUTH] Authentication failed.", result.Text);
             }
+
+            // The server closes the connection instead of answering the first command.
+            foreach (var (protocol, greeting) in new[] { ("IMAP", "* OK ready"), ("SMTP", "220 ready") })
+                using (var server = new MailServer(greeting, line => throw new IOException()))
+                    Assert.Equal(0, MailServer.Scan(Settings(protocol, server.Port)).ErrorCode);
+
+            // Each reply comes within the read timeout, but the session runs past TimeoutSec.
+            using (var server = new MailServer("+OK ready", line => { Thread.Sleep(800); return "+OK 1 2"; }))
+                Assert.Equal(20, MailServer.Scan(Settings("POP3", server.Port, "TimeoutSec=1")).ErrorCode);
 
             using (var server = new MailServer("+OK ready", line => "+OK"))
                 Assert.Equal(50002, MailServer.Scan(Settings("POP3", server.Port, "Unit=Number")).ErrorCode);
