@@ -326,7 +326,7 @@ namespace Sysavik.NetViewer.Plugins.Mail
                 int newest = GetMessageCountPOP3(SendCommandPOP3("STAT"));
                 result = SendCommandPOP3("TOP " + newest + " 0");
                 string line;
-                while ((line = ReadLineASCI(stream)).TrimEnd('\r') != ".")
+                while ((line = ReadLineASCII(stream)).TrimEnd('\r') != ".")
                     result += "\n" + line;
                 SendCommandPOP3("QUIT");
             }
@@ -454,7 +454,7 @@ namespace Sysavik.NetViewer.Plugins.Mail
 
         private string ReadResponsePOP3(Stream stream)
         {
-            var response = ReadLineASCI(stream);
+            var response = ReadLineASCII(stream);
 
             // Any line beginning with "+" counts as success.
             if (!response.StartsWith("+", StringComparison.OrdinalIgnoreCase))
@@ -472,7 +472,7 @@ namespace Sysavik.NetViewer.Plugins.Mail
             int code;
             do
             {
-                line = ReadLineASCI(stream);
+                line = ReadLineASCII(stream);
                 sb.Append(line);
                 sb.Append('\n');
             }
@@ -500,7 +500,7 @@ namespace Sysavik.NetViewer.Plugins.Mail
             string line;
             do
             {
-                line = ReadLineASCI(stream);
+                line = ReadLineASCII(stream);
                 sb.Append(line);
                 sb.Append('\n');
             }
@@ -514,7 +514,7 @@ namespace Sysavik.NetViewer.Plugins.Mail
             throw new ApplicationException("IMAP server did not respond with OK response. The response was:\n" + response);
         }
 
-        private string ReadLineASCI(Stream stream)
+        private string ReadLineASCII(Stream stream)
         {
             // Set on every read, so the timeout also applies to the second stream used by the
             // delivery check.
