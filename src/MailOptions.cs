@@ -50,10 +50,10 @@ namespace Sysavik.NetViewer.Plugins.Mail
             Port = loader.GetIntDef("Port", Default_POP3_SSL_Port);
             UseSSL = loader.GetBoolDef("UseSSL", true);
 
-            string tmp = loader.GetStringDef("Protocol", "");
-            if (tmp == "IMAP")
+            string protocol = loader.GetStringDef("Protocol", "");
+            if (protocol == "IMAP")
                 this.Protocol = MailProtocol.IMAP;
-            else if (tmp == "SMTP")
+            else if (protocol == "SMTP")
                 this.Protocol = MailProtocol.SMTP;
             else
                 this.Protocol = MailProtocol.POP3;

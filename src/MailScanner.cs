@@ -605,24 +605,24 @@ namespace Sysavik.NetViewer.Plugins.Mail
         {
             lock (locker)
             {
-                var tmp1 = stream;
+                var oldStream = stream;
                 stream = null;
-                if (tmp1 != null)
+                if (oldStream != null)
                 {
                     try
                     {
-                        tmp1.Close();
+                        oldStream.Close();
                     }
                     catch { }
                 }
 
-                var tmp2 = tcpClient;
+                var oldClient = tcpClient;
                 tcpClient = null;
-                if (tmp2 != null)
+                if (oldClient != null)
                 {
                     try
                     {
-                        tmp2.Close();
+                        oldClient.Close();
                     }
                     catch { }
                 }
