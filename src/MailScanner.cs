@@ -365,14 +365,14 @@ namespace Sysavik.NetViewer.Plugins.Mail
             {
                 // Send APOP command.
                 string digest = APOP_ComputeDigest(pass, serverTimestamp);
-                string apopResponse = SendCommandPOP3("APOP " + user + " " + digest);
+                SendCommandPOP3("APOP " + user + " " + digest);
             }
             else
             {
                 // Send username command
-                string userResponse = SendCommandPOP3("USER " + user);
+                SendCommandPOP3("USER " + user);
                 // Send Password command
-                string passwordResponse = SendCommandPOP3("PASS " + pass);
+                SendCommandPOP3("PASS " + pass);
             }
         }
 
@@ -526,14 +526,13 @@ namespace Sysavik.NetViewer.Plugins.Mail
                 {
                     var readCount = stream.Read(buffer, 0, buffer.Length);
                     var @char = buffer[0];
-                    var charVal = (char)@char;
 
                     // End of stream returns what has been read so far instead of waiting, and with
                     // nothing read it is an error, as no reply can follow. The '\r' before '\n' stays
                     // in the returned text.
                     if (readCount != 1 && ms.Length == 0)
                         throw new IOException("The server closed the connection.");
-                    if ((readCount != 1) || (charVal == '\n'))
+                    if ((readCount != 1) || (@char == '\n'))
                     {
                         ms.Position = 0;
                         byte[] items = ms.ToArray();
