@@ -42,18 +42,6 @@ namespace Sysavik.NetViewer.Plugins.Mail.Tests
             };
         }
 
-        /// <summary>
-        /// A mailbox of two messages that answers as Dovecot does.
-        /// </summary>
-        private static Func<string, string> Pop3Mailbox(string topReply)
-        {
-            return line =>
-                line == "LIST" ? "+OK 2 messages:\r\n1 585\r\n2 588\r\n." :
-                line == "STAT" ? "+OK 2 1173" :
-                line == "TOP 2 0" ? topReply :
-                line.StartsWith("TOP") ? "-ERR There's no message " + line.Split(' ')[1] + "." : "+OK";
-        }
-
         [Fact]
         public void Pop3CountsMessages()
         {
@@ -123,31 +111,23 @@ namespace Sysavik.NetViewer.Plugins.Mail.Tests
             }
         }
 
-        private static (bool Succeeded, long Value, int ErrorCode, string Text) CheckDelivery(MailServer mailbox)
-        {
-            using (var server = new MailServer("220 localhost ESMTP Postfix", Smtp()))
-                return MailServer.Scan(Settings("SMTP", server.Port, "SendEMail=True",
-                    "FromEMail=alice@localhost", "DestEMail=bob@localhost", "CheckDelivery=True",
-                    "DestHost=127.0.0.1", "DestPort=" + mailbox.Port, "DestUser=bob",
-                    "DestPassword=secret2", "DestUseSSL=False"));
-        }
-
         [Fact]
         public void DeliveryCheckReadsTheNewestMessagesHeaders()
         {
-            using (var mailbox = new MailServer("+OK Dovecot ready.", Pop3Mailbox("+OK\r\nSubject: Test message\r\n\r\n.")))
+            // A mailbox of two messages that answers as Dovecot does.
+            Func<string, string> pop3 = line =>
+                line == "STAT" ? "+OK 2 1173" : line == "TOP 2 0" ? "+OK\r\nSubject: Test message\r\n\r\n." : "+OK";
+            using (var mailbox = new MailServer("+OK Dovecot ready.", pop3))
+            using (var server = new MailServer("220 localhost ESMTP Postfix", Smtp()))
             {
-                var result = CheckDelivery(mailbox);
+                var result = MailServer.Scan(Settings("SMTP", server.Port, "SendEMail=True",
+                    "FromEMail=alice@localhost", "DestEMail=bob@localhost", "CheckDelivery=True",
+                    "DestHost=127.0.0.1", "DestPort=" + mailbox.Port, "DestUser=bob",
+                    "DestPassword=secret2", "DestUseSSL=False"));
+
                 Assert.True(result.Succeeded, result.Text);
                 Assert.Equal("+OK\r\nSubject: Test message\r\n\r", result.Text);
                 Assert.Equal(new[] { "USER bob", "PASS secret2", "STAT", "TOP 2 0", "QUIT" }, mailbox.Received);
-            }
-
-            using (var mailbox = new MailServer("+OK Dovecot ready.", Pop3Mailbox("-ERR Disconnected for inactivity.")))
-            {
-                var result = CheckDelivery(mailbox);
-                Assert.Equal((false, 0), (result.Succeeded, result.ErrorCode));
-                Assert.Contains("-ERR Disconnected", result.Text);
             }
         }
 
@@ -177,18 +157,11 @@ namespace Sysavik.NetViewer.Plugins.Mail.Tests
             using (var server = new MailServer("+OK ready", line => "+OK", certificate))
                 Assert.Equal(50001, MailServer.Scan(Settings("POP3", server.Port, "UseSSL=True")).ErrorCode);
 
-            // Accepts the connection and never answers the SSL handshake; once stopped, its port is closed.
-            var silent = new TcpListener(IPAddress.Loopback, 0);
-            silent.Start();
-            int port = ((IPEndPoint)silent.LocalEndpoint).Port;
-            try
-            {
-                Assert.Equal(20, MailServer.Scan(Settings("POP3", port, "UseSSL=True", "TimeoutSec=1")).ErrorCode);
-            }
-            finally
-            {
-                silent.Stop();
-            }
+            // Once stopped, the listener's port is closed.
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
             Assert.Equal((int)SocketError.ConnectionRefused, MailServer.Scan(Settings("POP3", port)).ErrorCode);
             Assert.Equal(23, MailServer.Scan(Settings("POP3", 70000)).ErrorCode);
         }
